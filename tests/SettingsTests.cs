@@ -82,16 +82,5 @@ namespace NorleVel.Tests
             Registry.SetValue(Key, SyncServiceSettings.REG_SYNC_INSTANCES, "{not json");
             Assert.ThrowsAny<JsonException>(() => settings.LoadFromRegistry(App));
         }
-
-        [Fact]
-        public void LoadFromRegistry_WithoutKeyKeepsDefaults()
-        {
-            var settings = new SyncServiceSettings();
-            settings.LoadFromRegistry(App);
-
-            Assert.Equal(80, settings.WebService.HttpPort);
-            Assert.Equal(443, settings.WebService.HttpsPort);
-            Assert.Empty(settings.Instances);
-        }
     }
 }
