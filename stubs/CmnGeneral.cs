@@ -37,8 +37,6 @@ namespace CmnGeneral
             {
                 case "HKEY_LOCAL_MACHINE": hive = RegistryHive.LocalMachine; break;
                 case "HKEY_CURRENT_USER": hive = RegistryHive.CurrentUser; break;
-                case "HKEY_CLASSES_ROOT": hive = RegistryHive.ClassesRoot; break;
-                case "HKEY_USERS": hive = RegistryHive.Users; break;
                 default: throw new ArgumentException("Unknown registry hive: " + hiveName, nameof(keyName));
             }
             using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry32))
