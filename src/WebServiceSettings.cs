@@ -41,18 +41,20 @@ namespace NorleVel
             X509Certificate2 result = null;
             DateTime utcNow = DateTime.Now;
 
-            X509Store certStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-            // Throws if the store does not exist, rather than creating it.
-            certStore.Open(OpenFlags.OpenExistingOnly);
-            foreach (X509Certificate2 cert in certStore.Certificates)
+            using (X509Store certStore = new X509Store(StoreName.My, StoreLocation.LocalMachine))
             {
-                // Both validity bounds are inclusive. NotBefore and NotAfter are given in local
-                // time.
-                if (cert.HasPrivateKey && utcNow >= cert.NotBefore && utcNow <= cert.NotAfter
-                        && certName.Equals(MakeCertificateName(cert), StringComparison.Ordinal))
+                // Throws if the store does not exist, rather than creating it.
+                certStore.Open(OpenFlags.OpenExistingOnly);
+                foreach (X509Certificate2 cert in certStore.Certificates)
                 {
-                    result = cert;
-                    break;
+                    // Both validity bounds are inclusive. NotBefore and NotAfter are given in local
+                    // time.
+                    if (cert.HasPrivateKey && utcNow >= cert.NotBefore && utcNow <= cert.NotAfter
+                            && certName.Equals(MakeCertificateName(cert), StringComparison.Ordinal))
+                    {
+                        result = cert;
+                        break;
+                    }
                 }
             }
 
