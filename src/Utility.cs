@@ -77,13 +77,14 @@ namespace NorleVel
                     }
                     catch (Exception ex)
                     {
-                        // A failed copy is only traced; configuration then proceeds from the
-                        // rerouted path even if no file was written there.
+                        // A failed copy is only traced; configuration then falls back to the
+                        // install folder's file.
                         Trace.WriteLine($"Error copying log4net configuration: {ex}");
                     }
                 }
 
-                configurationFilePath = rerouteConfigFile;
+                if (File.Exists(rerouteConfigFile))
+                    configurationFilePath = rerouteConfigFile;
             }
 
             Trace.WriteLine("Configuring log4net from \"" + configurationFilePath + "\"");
