@@ -77,8 +77,8 @@ namespace NorleVel
                     }
                     catch (Exception ex)
                     {
-                        // A failed copy is only traced; configuration then falls back to the
-                        // install folder's file.
+                        // A failed copy is only traced; configuration then falls back to the file
+                        // beside the calling assembly.
                         Trace.WriteLine($"Error copying log4net configuration: {ex}");
                     }
                 }
