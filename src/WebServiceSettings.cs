@@ -39,7 +39,7 @@ namespace NorleVel
             // Returns null when nothing matches. When several certificates share a name, the first
             // one in store order wins.
             X509Certificate2 result = null;
-            DateTime utcNow = DateTime.Now;
+            DateTime now = DateTime.Now;
 
             using (X509Store certStore = new X509Store(StoreName.My, StoreLocation.LocalMachine))
             {
@@ -49,7 +49,7 @@ namespace NorleVel
                 {
                     // Both validity bounds are inclusive. NotBefore and NotAfter are given in local
                     // time.
-                    if (cert.HasPrivateKey && utcNow >= cert.NotBefore && utcNow <= cert.NotAfter
+                    if (cert.HasPrivateKey && now >= cert.NotBefore && now <= cert.NotAfter
                             && certName.Equals(MakeCertificateName(cert), StringComparison.Ordinal))
                     {
                         result = cert;
